@@ -128,11 +128,11 @@ internal sealed class HistoryRows : Control
             UiTheme.Fill(g, new(0, y, Width - 22, Row - 10), UiTheme.Background, 12);
             var image = FishPictures.Find(entry.Name); Rectangle photo = new(10, y + 6, 142, 82);
             if (image is not null) UiTheme.Fit(g, image, photo); else TextRenderer.DrawText(g, "Нет изображения", small, photo, UiTheme.Muted, TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter);
-            TextRenderer.DrawText(g, entry.Name, name, new(164, y + 13, Width - 350, 29), UiTheme.Text, TextFormatFlags.EndEllipsis);
+            TextRenderer.DrawText(g, entry.Name, name, new Rectangle(164, y + 13, Width - 350, 29), UiTheme.Text, TextFormatFlags.EndEllipsis);
             Color c = entry.Category switch { 2 => UiTheme.Green, 3 => UiTheme.Accent, 4 => Color.FromArgb(130, 186, 241), _ => UiTheme.Muted };
-            TextRenderer.DrawText(g, "● " + entry.CategoryText, small, new(164, y + 48, 220, 25), c);
-            TextRenderer.DrawText(g, entry.WeightText, weight, new(Width - 180, y + 14, 144, 32), UiTheme.Text, TextFormatFlags.Right);
-            TextRenderer.DrawText(g, entry.CaughtAt.ToLocalTime().ToString("dd.MM · HH:mm"), small, new(Width - 180, y + 55, 144, 24), UiTheme.Muted, TextFormatFlags.Right);
+            TextRenderer.DrawText(g, "● " + entry.CategoryText, small, new Rectangle(164, y + 48, 220, 25), c);
+            TextRenderer.DrawText(g, entry.WeightText, weight, new Rectangle(Width - 180, y + 14, 144, 32), UiTheme.Text, TextFormatFlags.Right);
+            TextRenderer.DrawText(g, entry.CaughtAt.ToLocalTime().ToString("dd.MM · HH:mm"), small, new Rectangle(Width - 180, y + 55, 144, 24), UiTheme.Muted, TextFormatFlags.Right);
         }
     }
 }

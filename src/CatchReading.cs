@@ -76,3 +76,15 @@ record CorfReading(int Count, int Capacity)
         return new CorfReading(shown, capacity);
     }
 }
+
+/// <summary>The fish on a rod: hooked, or biting so that a strike now would hook it.</summary>
+record FishReading(bool Hooked, bool CanStrike);
+
+/// <summary>
+/// One rod in the water: the point in the game's client area that its overlay label anchors to,
+/// its caption, and its fish — <c>null</c> while nothing bites.
+/// </summary>
+record RodReading(PointF Anchor, string Caption, FishReading? Fish);
+
+/// <summary>Whether the game's market screen can be read this frame.</summary>
+enum MarketUiState { Unavailable }

@@ -32,3 +32,7 @@ static class FishNames
     /// <summary>Every distinct Russian species name — the rules-tab search's suggestion list.</summary>
     public static IEnumerable<string> Suggestions => Names.Where(x => !x.Key.Any(char.IsDigit) && !x.Key.Contains('_')).Select(x => x.Value).Distinct().Order();
 }
+
+/// <summary>Source-generated JSON metadata for the tables that load at start.</summary>
+[System.Text.Json.Serialization.JsonSerializable(typeof(Dictionary<string, string>))]
+internal sealed partial class OptionsJson : System.Text.Json.Serialization.JsonSerializerContext;

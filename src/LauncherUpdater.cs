@@ -147,8 +147,8 @@ static class LauncherUpdater
             // When the server sends no Content-Length, this size check is skipped.
             if (download.Content.Headers.ContentLength is { } size && size != release.Size)
                 throw new IOException("На сервере уже другая сборка. Повторите запуск.");
-            await using (var input = await download.Content.ReadAsStreamAsync(timeout.Token))
-            await using (var output = new FileStream(Path.Combine(stage, "new.exe"), FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, FileOptions.Asynchronous))
+            using (var input = await download.Content.ReadAsStreamAsync(timeout.Token))
+            using (var output = new FileStream(Path.Combine(stage, "new.exe"), FileMode.CreateNew, FileAccess.Write, FileShare.None, 128 * 1024, FileOptions.Asynchronous))
             {
                 // For example, 5 MB of a 20 MB release reports 0.25; the form shows 25% and fills
                 // 139 of 556 pixels.

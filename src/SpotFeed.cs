@@ -68,7 +68,7 @@ internal sealed class SpotFeed : IDisposable
                 using HttpResponseMessage response = await http.GetAsync(Endpoint, HttpCompletionOption.ResponseHeadersRead, cancel.Token).ConfigureAwait(false);
                 response.EnsureSuccessStatusCode();
                 if (response.Content.Headers.ContentLength is > MaxBytes) throw new InvalidDataException();
-                await using Stream input = await response.Content.ReadAsStreamAsync(cancel.Token).ConfigureAwait(false);
+                using Stream input = await response.Content.ReadAsStreamAsync(cancel.Token).ConfigureAwait(false);
                 using MemoryStream output = new();
                 byte[] buffer = new byte[16 * 1024];
                 while (true)
@@ -138,4 +138,32 @@ internal sealed class SpotFeed : IDisposable
     /// Cancelling makes an in-flight request end through OperationCanceledException.
     /// </summary>
     public void Dispose() { disposed = true; cancel.Cancel(); http.Dispose(); }
+}
+
+/// <summary>A water of the game: the id that the spots feed sends for it and its Russian name.</summary>
+internal sealed record SpotWater(string Id, string Name);
+
+internal static class SpotWaters
+{
+    /// <summary>The game's waters by level, in the order the game opens them.</summary>
+    internal static readonly Dictionary<int, SpotWater> ByLevel = new()
+    {
+        [1] = new("mosquito_lake", "оз. Комариное"),
+        [2] = new("winding_rivulet", "р. Вьюнок"),
+        [3] = new("old_burg_lake", "оз. Старый Острог"),
+        [4] = new("belaya_river", "р. Белая"),
+        [5] = new("kuori_lake", "оз. Куори"),
+        [6] = new("bear_lake", "оз. Медвежье"),
+        [7] = new("volkhov_river", "р. Волхов"),
+        [8] = new("seversky_donets_river", "р. Северский Донец"),
+        [9] = new("sura_river", "р. Сура"),
+        [10] = new("ladoga_lake", "Ладожское озеро"),
+        [11] = new("amber_lake", "оз. Янтарное"),
+        [12] = new("ladoga_archipelago", "Ладожский архипелаг"),
+        [13] = new("akhtuba_river", "р. Ахтуба"),
+        [14] = new("copper_lake", "оз. Медное"),
+        [15] = new("lower_tunguska_river", "р. Нижняя Тунгуска"),
+        [16] = new("yama_river", "р. Яма"),
+        [17] = new("norwegian_sea", "Норвежское море"),
+    };
 }
