@@ -117,7 +117,7 @@ static class LauncherUpdater
         // A fresh 32-byte nonce for each launch goes into the query and to Verify, tying the
         // signed reply to this request. The helper checks it again with the same value.
         var nonce = Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
-        const string baseUrl = "https://zallelix.ru";
+        var baseUrl = Environment.GetEnvironmentVariable("RR4_UPDATE_URL") ?? "https://zallelix.ru";
         var infoUri = $"{baseUrl}/update/info?brand=rr4&signed=1&nonce={nonce}";
         using var checkTimeout = CancellationTokenSource.CreateLinkedTokenSource(cancel);
         checkTimeout.CancelAfter(TimeSpan.FromSeconds(12));

@@ -43,7 +43,7 @@ internal sealed record SpotReport(
 
 internal sealed class SpotFeed : IDisposable
 {
-    internal static readonly Uri Endpoint = new("https://spots.example/rr4/points/data?days=5&client=launcher");
+    internal static readonly Uri Endpoint = new(Environment.GetEnvironmentVariable("RR4_SPOTS_URL") ?? "https://spots.example/rr4/points/data?days=5&client=launcher");
     internal const int MaxBytes = 2 * 1024 * 1024;
     private readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(12) };
     private readonly CancellationTokenSource cancel = new();
