@@ -5,8 +5,7 @@ namespace RF4FishOverlay;
 /// <summary>Turns the game's current frame, as the core reads it, into an AutoReading.</summary>
 static class GameReader
 {
-    sealed record Fish(bool Hooked, bool CanStrike);
-    sealed record Rod(float X, float Y, string? Caption, Fish? Fish);
+    sealed record Rod(float X, float Y, string? Caption, FishReading? Fish);
     sealed record Caught(ulong Identity, string? Species, int Grams, int Category, int KeepKey, int ReleaseKey);
     sealed record Keepnet(string? Label, int Count);
     sealed record Frame(string? Session, uint Pid, ulong HeldRod, float? CastPower, bool CastIndicator, Rod[]? Rods, Caught? Catch, Keepnet? Keepnet);
@@ -24,7 +23,7 @@ static class GameReader
         if (frame is null) return null;
         var reading = new AutoReading(
             frame.HeldRod,
-            [.. (frame.Rods ?? []).Select(rod => new RodReading(new(rod.X, rod.Y), rod.Caption ?? "", rod.Fish is { } fish ? new FishReading(fish.Hooked, fish.CanStrike) : null))],
+            [.. (frame.Rods ?? []).Select(rod => new RodReading(new(rod.X, rod.Y), rod.Caption ?? "", rod.Fish))],
             frame.Catch is { } c ? new CatchReading(c.Identity, c.Species ?? "", FishNames.Translate(c.Species ?? ""), c.Grams, c.Category, c.KeepKey, c.ReleaseKey) : null,
             frame.CastPower,
             frame.CastIndicator,

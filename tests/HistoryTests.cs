@@ -10,7 +10,7 @@ public class HistoryTests
     [Fact]
     public void StoreLoadsValidEntriesNewestFirstMergesOnlyNewOnesAndSaves()
     {
-        var path = Path.Combine(Loopback.TempFolder(), "history.json");
+        var path = Path.Combine(Temp.Folder(), "history.json");
         var invalid = Entry(9) with { Id = "short" };
         File.WriteAllText(path, JsonSerializer.Serialize(new[] { Entry(1, 30), Entry(2, 10), Entry(1, 5), invalid, Entry(3, 0) with { Category = 5 } }));
         var store = new CatchHistoryStore(path);
@@ -25,7 +25,7 @@ public class HistoryTests
     [Fact]
     public void StoreKeepsTheNewestThousand()
     {
-        var store = new CatchHistoryStore(Path.Combine(Loopback.TempFolder(), "history.json"));
+        var store = new CatchHistoryStore(Path.Combine(Temp.Folder(), "history.json"));
         store.Merge(Enumerable.Range(1, 1001).Select(n => Entry(n, minutesAgo: n)));
         Assert.Equal(1000, store.Entries.Count);
         Assert.DoesNotContain(store.Entries, e => e.Grams == 2001);
@@ -35,7 +35,7 @@ public class HistoryTests
     [Fact]
     public void UnreadableHistoryIsReportedAndNeverOverwritten()
     {
-        var path = Path.Combine(Loopback.TempFolder(), "history.json");
+        var path = Path.Combine(Temp.Folder(), "history.json");
         File.WriteAllText(path, "[{ broken");
         var store = new CatchHistoryStore(path);
         Assert.StartsWith("Не удалось прочитать", store.Error);

@@ -35,7 +35,7 @@ public class LauncherTests
     [Fact]
     public void GameFramesLogEachCatchOnceIntoTheSavedHistory()
     {
-        var folder = Loopback.TempFolder();
+        var folder = Temp.Folder();
         string game = Path.Combine(folder, "frame.json"), saved = Path.Combine(folder, "catch-history.json");
         Environment.SetEnvironmentVariable("RR4_GAME", game);
         try
@@ -58,7 +58,7 @@ public class LauncherTests
     [Fact]
     public void ReaderTranslatesNamesChecksTheKeepnetAndKeepsRodsWithoutFish()
     {
-        var game = Path.Combine(Loopback.TempFolder(), "frame.json");
+        var game = Path.Combine(Temp.Folder(), "frame.json");
         Environment.SetEnvironmentVariable("RR4_GAME", game);
         try
         {

@@ -49,12 +49,11 @@ sealed class Loopback : IDisposable
         return port;
     }
 
-    internal static string TempFolder()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        return folder;
-    }
-
     public void Dispose() => listener.Close();
+}
+
+static class Temp
+{
+    /// <summary>A new empty folder of the test's own.</summary>
+    internal static string Folder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
 }

@@ -89,7 +89,7 @@ public class UpdateTests
     [Fact]
     public void StageIsOnlyAnUpdateFolderBesideTheTarget()
     {
-        var folder = Loopback.TempFolder();
+        var folder = Temp.Folder();
         var target = Path.Combine(folder, "RF4FishOverlay.exe");
         var stage = Path.Combine(folder, ".rr4-update-" + Guid.NewGuid().ToString("N"));
         Assert.True(UpdateInstall.IsStage(stage, target));
@@ -109,7 +109,7 @@ public class UpdateTests
     [Fact]
     public void InstallSwapsTheExeAndPutsTheOldOneBackWhenAStepFails()
     {
-        var folder = Loopback.TempFolder();
+        var folder = Temp.Folder();
         var target = Path.Combine(folder, "RF4FishOverlay.exe");
         var stage = Directory.CreateDirectory(Path.Combine(folder, ".rr4-update-" + Guid.NewGuid().ToString("N"))).FullName;
         byte[] fresh = Encoding.UTF8.GetBytes("new build");
