@@ -304,7 +304,10 @@ internal sealed class LakeScrollPanel : Panel {
     private void Watch(Control c) {
         // Wheel input goes to the child under focus or pointer rather than the panel, so every
         // descendant forwards it. Each notch scrolls 64 px, whatever the size of Delta.
-        c.MouseWheel += (_, e) => ScrollBy(e.Delta > 0 ? -64 : 64);
+        c.MouseWheel += (_, e) => {
+            ScrollBy(e.Delta > 0 ? -64 : 64);
+            if (e is HandledMouseEventArgs h) h.Handled = true; // keeps the notch from the panel itself
+        };
         c.Enter += (_, _) => {
             // Keep the focused control in view.
             Point p = content.PointToClient(c.PointToScreen(Point.Empty));

@@ -104,7 +104,11 @@ public class ControlTests
     public void ScrollPanelScrollsAsFarAsItsContentReaches()
     {
         using var panel = new LakeScrollPanel { Size = new(200, 300) };
-        panel.Content.Controls.Add(new Label { Bounds = new(0, 800, 100, 100) });
+        var label = new Label { Bounds = new(0, 800, 100, 100) };
+        panel.Content.Controls.Add(label);
+        var notch = new HandledMouseEventArgs(MouseButtons.None, 0, 0, 0, -120);
+        typeof(Control).GetMethod("OnMouseWheel", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(label, [notch]);
+        Assert.Equal((64, true), (panel.ScrollValue, notch.Handled));
         panel.ScrollBy(10_000);
         Assert.Equal((600, -600), (panel.ScrollValue, panel.Content.Top));
         panel.ScrollValue = -1;
