@@ -46,7 +46,7 @@ internal sealed class CatchHistoryPanel : Panel
         var entries = store.Entries;
         // Totals cover every stored entry, ignoring search and filter. Example: 22 400 g + 2 310 g
         // gives 24.71 кг. Trophies count category 3 and 4.
-        summary.Text = $"{entries.Count} рыб   ·   {entries.Sum(e => e.Grams) / 1000m:0.###} кг   ·   Трофеев: {entries.Count(e => e.Category >= 3)}";
+        summary.Text = $"{entries.Count} рыб   ·   {entries.Sum(e => (long)e.Grams) / 1000m:0.###} кг   ·   Трофеев: {entries.Count(e => e.Category >= 3)}";
         var shown = entries.Where(MatchesSearch).Where(MatchesCategory).ToArray(); rows.SetEntries(shown); RefreshNote();
     }
     internal void PreviewData()

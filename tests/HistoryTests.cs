@@ -45,7 +45,7 @@ public class HistoryTests
     }
 
     [Fact]
-    public void PanelFiltersByCategoryAndSearchesByName()
+    public void PanelTotalsEveryEntryFiltersByCategoryAndSearchesByName()
     {
         using var panel = new CatchHistoryPanel(preview: true);
         panel.PreviewData();
@@ -65,6 +65,10 @@ public class HistoryTests
         filter.SelectedIndex = 0;
         search.Text = "  ЩУКА ";
         Assert.Equal(["Щука обыкновенная"], Names());
+
+        // 22 catches of 100 t total more grams than an int holds.
+        panel.Merge(Enumerable.Range(10, 22).Select(n => Entry(n) with { Grams = 100_000_000 }));
+        Assert.Contains(panel.Controls.OfType<Label>(), label => label.Text.StartsWith("28 рыб   ·   2200040"));
     }
 
     [Fact]
