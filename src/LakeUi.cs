@@ -138,10 +138,11 @@ internal sealed class LakeChoice : Control
         set
         {
             value = Math.Clamp(value, -1, Items.Count - 1);
+            // Setting -1 leaves the current text untouched. Picking the current item again still
+            // puts its name back over a typed filter.
+            if (value >= 0) Text = Items[value].ToString() ?? "";
             if (selected == value) return;
             selected = value;
-            // Setting -1 leaves the current text untouched.
-            if (value >= 0) Text = Items[value].ToString() ?? "";
             Invalidate();
             SelectedIndexChanged?.Invoke(this, EventArgs.Empty);
         }

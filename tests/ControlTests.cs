@@ -59,18 +59,28 @@ public class ControlTests
         choice.SelectedIndex = -1;
         Assert.Equal("Окунь", choice.Text);
 
-        IEnumerable<object> Offered()
+        LakeList Popup()
         {
             typeof(LakeChoice).GetMethod("Open", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(choice, []);
             var popup = (Form)typeof(LakeChoice).GetField("popup", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(choice)!;
-            var items = popup.Controls.OfType<LakeList>().Single().Items.ToArray();
-            popup.Close();
+            return popup.Controls.OfType<LakeList>().Single();
+        }
+        IEnumerable<object> Offered()
+        {
+            var list = Popup();
+            var items = list.Items.ToArray();
+            list.FindForm()!.Close();
             return items;
         }
         choice.Text = "щ";
         Assert.Equal(["Щука обыкновенная", "Щиповка"], Offered());
         choice.Text = "Сом";
         Assert.Equal(3, Offered().Count());
+
+        choice.SelectedIndex = 1;
+        choice.Text = "ок";
+        Press(Popup(), Keys.Enter);
+        Assert.Equal("Окунь", choice.Text);
     }
 
     [Fact]
