@@ -142,11 +142,12 @@ internal sealed class LakeNumber : Control {
 
     private decimal value;
     private decimal minimum;
+    // A bound set past the other one moves it along, so Math.Clamp always gets a valid range.
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-    internal decimal Minimum { get => minimum; set { minimum = value; Value = this.value; } }
+    internal decimal Minimum { get => minimum; set { minimum = value; maximum = Math.Max(maximum, value); Value = this.value; } }
     private decimal maximum = 100;
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
-    internal decimal Maximum { get => maximum; set { maximum = value; Value = this.value; } }
+    internal decimal Maximum { get => maximum; set { maximum = value; minimum = Math.Min(minimum, value); Value = this.value; } }
     private decimal increment = 1;
     [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
     internal decimal Increment { get => increment; set => increment = value; }

@@ -23,6 +23,10 @@ public class ControlTests
         Press(number, Keys.Down);
         Press(number, Keys.Down);
         Assert.Equal((0m, 6), (number.Value, changes));
+        number.Minimum = 20;
+        Assert.Equal((20m, 20m), (number.Value, number.Maximum));
+        number.Maximum = 5;
+        Assert.Equal((5m, 5m), (number.Value, number.Minimum));
     }
 
     [Fact]
