@@ -51,13 +51,13 @@ internal sealed class CatchHistoryPanel : Panel
     }
     internal void PreviewData()
     {
-        var names = new (string Name, int Grams, int Category)[] {
+        var samples = new (string Name, int Grams, int Category)[] {
             ("Карп чешуйчатый", 22_400, 3), ("Лещ", 2_310, 2), ("Плотва обыкновенная", 180, 1),
             ("Щука обыкновенная", 12_800, 3), ("Карась серебряный", 2_120, 3), ("Окунь", 800, 2)
         };
         // Ids are the index as 64 hex digits, so the six samples stay distinct. Times are spaced 8
         // minutes apart, newest first.
-        Merge(names.Select((n, i) => new CatchLogEntry(i.ToString("X64"), DateTimeOffset.Now.AddMinutes(-i * 8), "preview", n.Name, n.Grams, n.Category)));
+        Merge(samples.Select((n, i) => new CatchLogEntry(i.ToString("X64"), DateTimeOffset.Now.AddMinutes(-i * 8), "preview", n.Name, n.Grams, n.Category)));
     }
     protected override void Dispose(bool disposing)
     {

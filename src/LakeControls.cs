@@ -199,9 +199,9 @@ internal sealed class LakeNumber : Control {
             Focused ? 1.5f : 1f);
         g.DrawPath(border, rim);
         TextFormatFlags center = TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter;
-        Color minus = Enabled ? UiTheme.Accent : UiTheme.Line;
-        TextRenderer.DrawText(g, "−", Font, new Rectangle(3, 0, zone - 3, Height), Value > Minimum ? minus : UiTheme.Line, center);
-        TextRenderer.DrawText(g, "+", Font, new Rectangle(Width - zone, 0, zone - 3, Height), Value < Maximum ? minus : UiTheme.Line, center);
+        Color sign = Enabled ? UiTheme.Accent : UiTheme.Line;
+        TextRenderer.DrawText(g, "−", Font, new Rectangle(3, 0, zone - 3, Height), Value > Minimum ? sign : UiTheme.Line, center);
+        TextRenderer.DrawText(g, "+", Font, new Rectangle(Width - zone, 0, zone - 3, Height), Value < Maximum ? sign : UiTheme.Line, center);
         TextRenderer.DrawText(g, Value.ToString(), Font, new Rectangle(zone, 0, Width - zone * 2, Height),
             Enabled ? UiTheme.Text : UiTheme.Muted, center);
     }

@@ -348,14 +348,14 @@ internal static class WindowChrome
     internal static void Install(Form f,string title,bool minimize=true)
     {
         f.FormBorderStyle=FormBorderStyle.None; var bar=new Panel{BackColor=UiTheme.Background,Dock=DockStyle.Top,Size=new Size(f.ClientSize.Width,38)};
-        var l=new Label{Text=title,ForeColor=UiTheme.Accent,Font=new Font("Segoe UI Semibold",9),Location=new Point(18,10),Size=new Size(280,23)};
+        var caption=new Label{Text=title,ForeColor=UiTheme.Accent,Font=new Font("Segoe UI Semibold",9),Location=new Point(18,10),Size=new Size(280,23)};
         // The label gets the same handler, so pressing on the title text also drags the window.
-        bar.Controls.Add(l); bar.MouseDown+=(s,e)=>{if(e.Button==MouseButtons.Left){ReleaseCapture();SendMessage(f.Handle,161,2,0);}}; l.MouseDown+=(s,e)=>
+        bar.Controls.Add(caption); bar.MouseDown+=(_,e)=>{if(e.Button==MouseButtons.Left){ReleaseCapture();SendMessage(f.Handle,161,2,0);}}; caption.MouseDown+=(_,e)=>
             {if(e.Button==MouseButtons.Left){ReleaseCapture();SendMessage(f.Handle,161,2,0);}};
         var close=UiTheme.Button("×",false);close.SetBounds(f.ClientSize.Width-44,4,36,30);close.Anchor=AnchorStyles.Top|AnchorStyles.Right;
-        close.Click+=(a,b)=>f.Close();bar.Controls.Add(close);
+        close.Click+=(_,_)=>f.Close();bar.Controls.Add(close);
         if(minimize){var min=UiTheme.Button("−",false);min.SetBounds(f.ClientSize.Width-84,4,36,30);min.Anchor=AnchorStyles
-            .Top|AnchorStyles.Right;min.Click+=(a,b)=>f.WindowState=FormWindowState.Minimized;bar.Controls.Add(min);}
+            .Top|AnchorStyles.Right;min.Click+=(_,_)=>f.WindowState=FormWindowState.Minimized;bar.Controls.Add(min);}
         // BringToFront keeps the bar drawn above controls that were added earlier.
         f.Controls.Add(bar);bar.BringToFront();
     }
@@ -388,7 +388,7 @@ internal sealed class CatchHistoryStore
     void Trim()
     {if(entries.Count>1000)entries.RemoveRange(1000,entries.Count-1000);ids.Clear();foreach(var e in entries)ids.Add(e.Id);}
     public bool Merge(IEnumerable<CatchLogEntry> incoming)
-    {bool c=false;foreach(var e in incoming)if(Valid(e)&&observed.Add(e.Id)&&ids.Add(e.Id)){entries.Add(e);c=true;}if(c){entries.Sort((a,b)=>b.CaughtAt.CompareTo(a.CaughtAt));Trim();}return c;}
+    {bool changed=false;foreach(var e in incoming)if(Valid(e)&&observed.Add(e.Id)&&ids.Add(e.Id)){entries.Add(e);changed=true;}if(changed){entries.Sort((a,b)=>b.CaughtAt.CompareTo(a.CaughtAt));Trim();}return changed;}
     public bool Save()
     {if(Error.StartsWith("Не удалось прочитать"))return false;var tmp=path+".tmp";
         // The JSON goes to a side file first and is then moved over the real one, so a failed
