@@ -102,7 +102,7 @@ static class LauncherUpdater
 
     static void Bundle(string path) => Core.Send(new { cmd = "update_bundle", path }, true);
 
-    static void Candidate(UpdateRelease release, string path)
+    static void VerifyCandidate(UpdateRelease release, string path)
     {
         release.VerifyFile(path);
         if (FileVersionInfo.GetVersionInfo(path).ProductVersion?.Split('+')[0] != release.Version)
@@ -161,7 +161,7 @@ static class LauncherUpdater
             status("Проверяем подлинность обновления…");
             await Task.Run(() =>
             {
-                Candidate(release, Path.Combine(stage, "new.exe"));
+                VerifyCandidate(release, Path.Combine(stage, "new.exe"));
                 Verify(envelope, nonce, Path.Combine(stage, "new.exe"));
             }, cancel);
 
@@ -235,7 +235,7 @@ static class LauncherUpdater
             // relying on the parent's result.
             var release = UpdateRelease.ParseVerified(Verify(root.GetProperty("envelope"), root.GetProperty("nonce").GetString()!, Path.Combine(stage, "new.exe")));
             if (!release.NewerThan(CurrentVersion)) throw new InvalidDataException("Старая версия обновления.");
-            Candidate(release, Path.Combine(stage, "new.exe"));
+            VerifyCandidate(release, Path.Combine(stage, "new.exe"));
             Bundle(target);
             // updater.exe was copied from the target, so the hashes match only while the target is
             // unchanged since the copy.
