@@ -234,7 +234,7 @@ internal sealed class LakeChoice : Control
             StartPosition = FormStartPosition.Manual,
             BackColor = UiTheme.Accent,
             Padding = new Padding(1),
-            Size = new Size(Width, Math.Clamp(matching.Count * 42 + 2, 44, 294))
+            Size = new Size(Width, Math.Clamp(matching.Count * list.RowHeight + 2, 44, 294))
         };
         var screen = Screen.FromControl(this).WorkingArea;
         var point = PointToScreen(new Point(0, Height + 5));
